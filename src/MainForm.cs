@@ -12,7 +12,8 @@ namespace Revival {
         string config, publicKey; Func<string, string, Updater> engineFactory;
         public MainForm(bool preview, Func<string, string, Updater> factory = null, string configOverride = null, Action<string> openBrowser = null) : base(openBrowser ?? (url => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }))) {
             engineFactory = factory;
-            if (configOverride != null) config = configOverride;
+            // The settings file sits in the same application-data folder as the default game folder.
+            config = configOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LaserLeagueRevivalNative", "launcher.json");
             using (Stream s = typeof(MainForm).Assembly.GetManifestResourceStream("public-key.xml")) using (StreamReader r = new StreamReader(s)) publicKey = r.ReadToEnd();
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); Text = "Laser League Revival - Native Beta"; ClientSize = new Size(650, 420);
             MinimumSize = MaximumSize = Size; FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
