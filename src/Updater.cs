@@ -91,7 +91,7 @@ namespace Revival {
             File.Delete(Path.Combine(state, "journal.json"));
             verified.manifest = envelope.payload;
             File.WriteAllText(Path.Combine(state, "verified.json"), Json().Serialize(verified));
-            foreach (string dir in new[] { "backup", "staged", "chunks" }) Directory.Delete(Path.Combine(state, dir), true);
+            foreach (string dir in new[] { "backup", "staged", "chunks" }.Select(d => Path.Combine(state, d)).Where(Directory.Exists)) Directory.Delete(dir, true);
             Report("Up to date.", 100);
             return release.version;
         }
