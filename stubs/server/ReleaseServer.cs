@@ -32,8 +32,9 @@ namespace Revival {
         }
         /// <summary>
         /// Returns the feed's files by their address under the feed: release.json and chunks/<hash>.
+        /// A test may edit the release before it is signed.
         /// </summary>
-        public static Dictionary<string, byte[]> Publish(string folder, string version, int sequence, string privateKey) {
+        public static Dictionary<string, byte[]> Publish(string folder, string version, int sequence, string privateKey, Action<Release> edit = null) {
             var files = new Dictionary<string, byte[]>();
             var release = new Release { channel = NativeChannel.Id, schema = 1, sequence = sequence, version = version, files = new List<Entry>() };
             // The marker that NativeChannel.ValidateRelease requires is sent whatever the folder holds.
@@ -43,6 +44,7 @@ namespace Revival {
                 string path = file.Substring(folder.Length + 1).Replace(Path.DirectorySeparatorChar, '/');
                 if (path != NativeChannel.MarkerPath) release.files.Add(Pack(path, File.ReadAllBytes(file), files));
             }
+            if (edit != null) edit(release);
             string payload = Updater.Json().Serialize(release);
             using (var rsa = new RSACryptoServiceProvider()) {
                 rsa.FromXmlString(privateKey);
