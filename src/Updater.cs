@@ -92,7 +92,6 @@ namespace Revival {
             verified.manifest = envelope.payload;
             File.WriteAllText(Path.Combine(state, "verified.json"), Json().Serialize(verified));
             foreach (string dir in new[] { "backup", "staged", "chunks" }.Select(d => Path.Combine(state, d)).Where(Directory.Exists)) Directory.Delete(dir, true);
-            Report("Up to date.", 100);
             return release.version;
         }
         byte[] Unpack(Chunk c) {

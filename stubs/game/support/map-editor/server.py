@@ -1,6 +1,6 @@
-# Stand-in for the game's map editor: serves a small page on 127.0.0.1 and prints the line with its
-# address that the launcher reads, then serves until it is killed.
-import argparse, http.server, webbrowser
+# Stand-in for the game's map editor, which the launcher starts with --no-browser: it serves a small
+# page on 127.0.0.1, prints the line with its address that the launcher reads, and serves until killed.
+import argparse, http.server
 
 options = argparse.ArgumentParser()
 options.add_argument("--port", type=int, default=0)
@@ -19,8 +19,5 @@ class Page(http.server.BaseHTTPRequestHandler):
 
 
 server = http.server.HTTPServer(("127.0.0.1", options.port), Page)
-url = "http://127.0.0.1:%d/" % server.server_port
-print("Laser League Map Editor: " + url, flush=True)
-if not options.no_browser:
-    webbrowser.open(url)
+print("Laser League Map Editor: http://127.0.0.1:%d/" % server.server_port, flush=True)
 server.serve_forever()
