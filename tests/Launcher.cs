@@ -40,11 +40,11 @@ namespace Revival.Tests {
 
         // Mono's WinForms posts await continuations to the first thread that used it, so every test
         // runs its forms on one UI thread that lives as long as the test run.
-        static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
-        static readonly Thread ui = StartUi();
-        static Thread StartUi() {
-            Thread thread = new Thread(() => { foreach (Action body in work.GetConsumingEnumerable()) body(); }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA); thread.Start(); return thread;
+        static readonly BlockingCollection<Action> work = StartUi();
+        static BlockingCollection<Action> StartUi() {
+            var queue = new BlockingCollection<Action>();
+            Thread thread = new Thread(() => { foreach (Action body in queue.GetConsumingEnumerable()) body(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); return queue;
         }
         protected static void OnUiThread(Action body) {
             Exception error = null; var done = new ManualResetEventSlim();

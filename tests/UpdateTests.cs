@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Revival.Tests {
     public class UpdateTests : Launcher {
-        const string Seed = "GameProject/Saved/Config/GameUserSettings.ini", Client = "GameProject/Binaries/Win64/GameProject-Win64-Shipping.exe";
+        const string Client = "GameProject/Binaries/Win64/GameProject-Win64-Shipping.exe";
         static string At(string root, string path) { return Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)); }
 
         [Fact]
@@ -28,7 +28,7 @@ namespace Revival.Tests {
             File.WriteAllText(Path.Combine(game, "dropped.txt"), "only in the first release");
             Feed = Publish(game, "native-0.6.0", 1);
             Install(folder).Close();
-            File.WriteAllText(At(folder, Seed), "the player's own settings");
+            File.WriteAllText(At(folder, ReleaseServer.SeedPath), "the player's own settings");
             File.Delete(Path.Combine(game, "dropped.txt")); File.WriteAllText(At(game, Client), "the second client");
             Feed = Publish(game, "native-0.7.0", 2);
             var form = Open();
@@ -36,7 +36,7 @@ namespace Revival.Tests {
             Assert.True(Shows(form, "native-0.7.0"));
             Assert.Equal("the second client", File.ReadAllText(At(folder, Client)));
             Assert.False(File.Exists(Path.Combine(folder, "dropped.txt")));
-            Assert.Equal("the player's own settings", File.ReadAllText(At(folder, Seed)));
+            Assert.Equal("the player's own settings", File.ReadAllText(At(folder, ReleaseServer.SeedPath)));
             form.Close();
         });
 
