@@ -12,13 +12,15 @@ namespace Revival.Tests {
 
         [Fact]
         public void InstallIntoAnEmptyFolderInstallsEveryFileAndSavesTheFolder() => OnUiThread(() => {
-            string game = Game(), folder = Path.Combine(Temp(), "game");
+            string game = Game(), folder = Path.Combine(Temp(), "game"), data = Temp();
             Feed = Publish(game, "native-0.6.0", 1);
+            // As Program starts it: no settings path is handed in, so the form keeps its own under local application data.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); Config = null;
             var form = Install(folder);
             foreach (string file in Directory.GetFiles(game, "*", SearchOption.AllDirectories))
                 Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(folder + file.Substring(game.Length)));
             Assert.True(NativeChannel.IsMarked(folder));
-            Assert.Equal(folder, Updater.Json().Deserialize<Settings>(File.ReadAllText(Config)).folder);
+            Assert.Equal(folder, Updater.Json().Deserialize<Settings>(File.ReadAllText(Path.Combine(data, "LaserLeagueRevivalNative", "launcher.json"))).folder);
             form.Close();
         });
 
