@@ -1,20 +1,4 @@
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Text;
-using System.IO.MemoryMappedFiles;
-using System.Management;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Media;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
-using System.Runtime.ConstrainedExecution;
-using Color = System.Drawing.Color;
-using WinForms = System.Windows.Forms;
 
 namespace Revival {
 public class Chunk {
